@@ -1,0 +1,7 @@
+namespace Services.Definitions
+{
+    public enum ErrorType
+    {
+        AppLeftovers
+    }
+}

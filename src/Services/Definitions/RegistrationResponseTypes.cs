@@ -1,0 +1,8 @@
+namespace Services.Definitions
+{
+    public enum RegistrationResponseTypes
+    {
+        Success,
+        NotRegistered
+    }
+}

@@ -1,0 +1,7 @@
+namespace Services.Interfaces
+{
+    public interface ILog
+    {
+        void Debug(string message);
+    }
+}

@@ -1,0 +1,9 @@
+using Services.Models;
+
+namespace Services.Reporsitories.Interfaces
+{
+    public interface ICleanHistroyRepository
+    {
+        void AddCleanHistory(FileErrorItem item);
+    }
+}
