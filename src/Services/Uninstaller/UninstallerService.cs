@@ -14,11 +14,12 @@ namespace Services.Uninstaller
     {
         private const string UninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
-        private readonly ICleanHistroyRepository cleanHistroyRepository;
-
+        /// <summary>
+        /// None of the members the service calls records clean history, so the repository is not
+        /// kept.
+        /// </summary>
         public UninstallerService(ICleanHistroyRepository cleanHistroyRepository)
         {
-            this.cleanHistroyRepository = cleanHistroyRepository;
         }
 
         /// <summary>
