@@ -256,11 +256,19 @@ namespace SydeFen
                                         RegistryRepairUtils registryRepairUtils = new RegistryRepairUtils(Logger);
                                         foreach (var item in registryLeftovers)
                                         {
-                                            // Unlike file deletion, this call has no local catch.
-                                            // An exception leaves the pass through the outer catch
-                                            // before the removal below, so the app is scanned
-                                            // again on the next pass.
-                                            registryRepairUtils.DeleteRegistryKey(item);
+                                            // As with file deletion, a failure on one key is
+                                            // reported with its path and the loop moves on, so the
+                                            // app is still removed below.
+                                            try
+                                            {
+                                                registryRepairUtils.DeleteRegistryKey(item);
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                ex.Data.Add("METHOD", "UninstallApps");
+                                                ex.Data.Add("KEY", item);
+                                                CrashReporter.Report(ex, ErrorLevel.Error);
+                                            }
                                         }
                                         Logger.Debug("[Uninstall Monitor] > Stop Deleting Registry Leftovers");
                                     }
@@ -343,6 +351,8 @@ namespace SydeFen
                     }
                     catch (Exception ex)
                     {
+                        ex.Data.Add("METHOD", "ServiceLoop");
+                        CrashReporter.Report(ex, ErrorLevel.Error);
                     }
                 }
             });
@@ -519,9 +529,12 @@ namespace SydeFen
         {
             try
             {
-                var searcher = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-                var ret = (string)searcher.Get().Cast<System.Management.ManagementBaseObject>().First()["UserName"];
-                return ret;
+                using (var searcher = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
+                using (var results = searcher.Get())
+                {
+                    var ret = (string)results.Cast<System.Management.ManagementBaseObject>().First()["UserName"];
+                    return ret;
+                }
             }
             catch (Exception)
             {
@@ -698,7 +711,7 @@ namespace SydeFen
 
         /// <summary>
         /// Gathers key paths from SOFTWARE in both registry views of LocalMachine and CurrentUser
-        /// whose names contain the app name, plus the app's own registered key if it still exists.
+        /// whose names equal the app name, plus the app's own registered key if it still exists.
         /// An exception stops the scan and returns the paths gathered so far.
         /// </summary>
         private List<string> ScanAppRegistryLeftovers(InstalledAppModel installedAppModel)
@@ -734,9 +747,9 @@ namespace SydeFen
         }
 
         /// <summary>
-        /// Checks only the direct subkeys of SOFTWARE, using a case-insensitive substring match on
-        /// the app name. For example, app "Foo" matches "FooSoft" and returns
-        /// "HKEY_LOCAL_MACHINE\SOFTWARE\FooSoft".
+        /// Checks only the direct subkeys of SOFTWARE, using a case-insensitive whole-name match on
+        /// the app name. For example, app "Foo" matches "foo" and returns
+        /// "HKEY_LOCAL_MACHINE\SOFTWARE\foo", but not "FooSoft".
         /// </summary>
         public static List<string> ScanRegKey(RegistryHive hive, RegistryView registryView, string appName)
         {
@@ -748,7 +761,7 @@ namespace SydeFen
             {
                 using (var key = view32.OpenSubKey(softwarePath))
                 {
-                    foreach (var subkey in key.GetSubKeyNames().Where(k => k.ToLower().Contains(appName.ToLower())).Select(k => k).ToList())
+                    foreach (var subkey in key.GetSubKeyNames().Where(k => k.ToLower() == appName.ToLower()).Select(k => k).ToList())
                     {
                         returnFolders.Add(key.Name + "\\" + subkey);
                     }

@@ -149,9 +149,12 @@ namespace Tests
             AddMachineKey(UninstallKey + "FennoLinTestApp", "DisplayName", "FennoLinTestApp");
             AddMachineKey(UninstallKey + "FennoLinBlacklisted", "DisplayName", "Microsoft FennoLin Tool");
             AddMachineKey(@"SOFTWARE\FennoLinTestApp", "Left", "1");
+            AddMachineKey(@"SOFTWARE\FennoLinTestAppSuite", "Other", "1");
             var leftoverFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FennoLinTestApp");
             folders.Add(leftoverFolder);
+            folders.Add(leftoverFolder + "Suite");
             Directory.CreateDirectory(leftoverFolder);
+            Directory.CreateDirectory(leftoverFolder + "Suite");
             File.WriteAllText(Path.Combine(leftoverFolder, "settings.ini"), "left behind");
             var leftoversFile = Path.Combine(installPath, "leftovers");
             var service = new TestService();
@@ -170,6 +173,7 @@ namespace Tests
                 Assert.Equal(leftoverFolder, (string)file["FolderName"]);
                 Assert.Equal(1, (int)file["FileCount"]);
                 Assert.Contains(leftovers["RegKeysLeft"], k => ((string)k).Equals(@"HKEY_LOCAL_MACHINE\SOFTWARE\FennoLinTestApp", StringComparison.OrdinalIgnoreCase));
+                Assert.DoesNotContain(leftovers["RegKeysLeft"], k => ((string)k).EndsWith("Suite", StringComparison.OrdinalIgnoreCase));
                 var installedApps = (List<InstalledAppModel>)typeof(FennoLinUninstaller).GetField("installedApps", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
                 Assert.DoesNotContain(installedApps, a => a.Name == "FennoLinTestApp");
                 Assert.Contains(installedApps, a => a.Name == "Microsoft FennoLin Tool");

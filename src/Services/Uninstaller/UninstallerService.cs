@@ -98,7 +98,7 @@ namespace Services.Uninstaller
         }
 
         /// <summary>
-        /// The direct subfolders of the program and application data folders whose name contains
+        /// The direct subfolders of the program and application data folders whose name equals
         /// the app name, case-insensitively, each with its file count and total size.
         /// </summary>
         public List<LeftoverItem> ScanUninstalledApp(InstalledAppModel app)
@@ -114,7 +114,7 @@ namespace Services.Uninstaller
             }.Select(Environment.GetFolderPath).Where(r => r != "" && Directory.Exists(r)).Distinct();
             foreach (var root in roots)
             {
-                foreach (var folder in Directory.GetDirectories(root).Where(f => Path.GetFileName(f).ToLower().Contains(app.Name.ToLower())))
+                foreach (var folder in Directory.GetDirectories(root).Where(f => Path.GetFileName(f).ToLower() == app.Name.ToLower()))
                 {
                     var files = new DirectoryInfo(folder).GetFiles("*", SearchOption.AllDirectories);
                     leftovers.Add(new LeftoverItem
