@@ -133,8 +133,8 @@ namespace SydeFen
 
                         // Service handling runs before the app scan on every pass. A true result
                         // means a service popup was launched.
-                        var shouldPopupMinimize = this.HandleNewServices();
-                        if (shouldPopupMinimize)
+                        var servicePopupLaunched = this.HandleNewServices();
+                        if (servicePopupLaunched)
                         {
                             Logger.Debug("[HandleNewServices] > Service Found. Waiting 3 minutes");
                             // Delays the app scan by 180000 ms, which is 3 minutes, after a
@@ -164,9 +164,9 @@ namespace SydeFen
                             if (!realInstalledApps.Contains(app))
                             {
                                 var blackListItem = false;
-                                foreach (var badProcess in this.blackListAppNames)
+                                foreach (var blackListAppName in this.blackListAppNames)
                                 {
-                                    if (app.Name.ToLower().Contains(badProcess))
+                                    if (app.Name.ToLower().Contains(blackListAppName))
                                     {
                                         blackListItem = true;
                                     }
@@ -414,20 +414,20 @@ namespace SydeFen
             {
                 foreach (var userProfileKey in usersKey.GetSubKeyNames())
                 {
-                    using (var zkWkey = usersKey.OpenSubKey(userProfileKey + "\\Software\\Cyberlab", false))
+                    using (var fennoLinKey = usersKey.OpenSubKey(userProfileKey + "\\Software\\Cyberlab", false))
                     {
-                        if (zkWkey == null)
+                        if (fennoLinKey == null)
                         {
                             continue;
                         }
 
-                        var isUnisntallPopupEnabledString = zkWkey.GetValue("IsUninsatllAppPopupEnabled") as string;
+                        var isUninstallPopupEnabledString = fennoLinKey.GetValue("IsUninsatllAppPopupEnabled") as string;
 
-                        if (!string.IsNullOrEmpty(isUnisntallPopupEnabledString))
+                        if (!string.IsNullOrEmpty(isUninstallPopupEnabledString))
                         {
                             // Any non-empty value other than "1" turns the result false for good.
                             // For example, profiles holding "1" and "0" give false.
-                            shouldShow = shouldShow && (isUnisntallPopupEnabledString == "1");
+                            shouldShow = shouldShow && (isUninstallPopupEnabledString == "1");
                         }
                     }
                 }
@@ -449,27 +449,27 @@ namespace SydeFen
             {
                 foreach (var userProfileKey in usersKey.GetSubKeyNames())
                 {
-                    using (var tempKey = usersKey.OpenSubKey(userProfileKey + "\\Volatile Environment", false))
+                    using (var volatileEnvironmentKey = usersKey.OpenSubKey(userProfileKey + "\\Volatile Environment", false))
                     {
-                        if (tempKey != null)
+                        if (volatileEnvironmentKey != null)
                         {
-                            var userDomain = tempKey.GetValue("USERDOMAIN") as string;
-                            var userName = tempKey.GetValue("USERNAME") as string;
+                            var userDomain = volatileEnvironmentKey.GetValue("USERDOMAIN") as string;
+                            var userName = volatileEnvironmentKey.GetValue("USERNAME") as string;
 
                             if (!string.IsNullOrEmpty(userDomain) && !string.IsNullOrEmpty(userName))
                             {
                                 var userKey = userDomain + "\\" + userName;
                                 if (userKey == currentUser)
                                 {
-                                    using (var zkWkey = usersKey.OpenSubKey(userProfileKey + "\\Software\\Cyberlab", false))
+                                    using (var fennoLinKey = usersKey.OpenSubKey(userProfileKey + "\\Software\\Cyberlab", false))
                                     {
-                                        if (zkWkey != null)
+                                        if (fennoLinKey != null)
                                         {
                                             // RegistryKey.Name starts with "HKEY_USERS\", which is
                                             // 11 characters, so for example
                                             // "HKEY_USERS\X\Software\K" becomes "X\Software\K".
                                             // The result can be opened again under the Users hive.
-                                            return zkWkey.Name.Substring(11, zkWkey.Name.Length - 11);
+                                            return fennoLinKey.Name.Substring(11, fennoLinKey.Name.Length - 11);
                                         }
                                     }
                                 }
@@ -479,11 +479,11 @@ namespace SydeFen
 
                     // Runs for every profile, so a later profile that has the key overwrites
                     // lastRegKey. The value from the last such profile wins.
-                    using (var zkWkey = usersKey.OpenSubKey(userProfileKey + "\\Software\\Cyberlab", false))
+                    using (var fennoLinKey = usersKey.OpenSubKey(userProfileKey + "\\Software\\Cyberlab", false))
                     {
-                        if (zkWkey != null)
+                        if (fennoLinKey != null)
                         {
-                            lastRegKey = zkWkey.Name.Substring(11, zkWkey.Name.Length - 11);
+                            lastRegKey = fennoLinKey.Name.Substring(11, fennoLinKey.Name.Length - 11);
                         }
                     }
                 }
@@ -499,16 +499,16 @@ namespace SydeFen
         /// </summary>
         public string GetFennoLinSetting(string settingName)
         {
-            var currentUser = this.GetCurrentLoggedUserFennoLinRegistry();
-            if (currentUser != null)
+            var fennoLinRegistryPath = this.GetCurrentLoggedUserFennoLinRegistry();
+            if (fennoLinRegistryPath != null)
             {
                 using (var usersKey = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.Users, RegistryView.Registry64))
                 {
-                    using (var zkWkey = usersKey.OpenSubKey(currentUser, false))
+                    using (var fennoLinKey = usersKey.OpenSubKey(fennoLinRegistryPath, false))
                     {
-                        if (zkWkey != null)
+                        if (fennoLinKey != null)
                         {
-                            var val = zkWkey.GetValue(settingName) as string;
+                            var val = fennoLinKey.GetValue(settingName) as string;
                             if (val != null)
                             {
                                 return val;
@@ -552,24 +552,24 @@ namespace SydeFen
             try
             {
                 var newServices = new List<Services.Models.AdvancedTools.HardwareMonitor.WindowsService>();
-                var sysInfo = this.uninstallerService.GetInstalledServices();
-                if (sysInfo != null && sysInfo.Count > 0)
+                var currentServices = this.uninstallerService.GetInstalledServices();
+                if (currentServices != null && currentServices.Count > 0)
                 {
                     // The first non-empty listing only sets the baseline, so services that already
                     // exist at start-up never cause a popup.
                     if (this.installedServices == null || (this.installedServices != null && this.installedServices.Count == 0))
                     {
-                        this.installedServices = sysInfo;
+                        this.installedServices = currentServices;
                         Logger.Debug("[HandleNewServices] > InstalledServices Initialized > " + string.Join(", ", installedServices.Select((s) => s.Name)));
                     }
                     else
                     {
-                        Logger.Debug("[HandleNewServices] > CurrentSerivces Initialized > " + string.Join(", ", sysInfo.Select((s) => s.Name)));
+                        Logger.Debug("[HandleNewServices] > CurrentSerivces Initialized > " + string.Join(", ", currentServices.Select((s) => s.Name)));
                         foreach (var svc in this.installedServices.ToList())
                         {
                             // Iterates a copy so that removing from installedServices during the
                             // loop is allowed.
-                            if (!sysInfo.Any(s => s.Name == svc.Name))
+                            if (!currentServices.Any(s => s.Name == svc.Name))
                             {
                                 this.installedServices.Remove(svc);
 
@@ -581,7 +581,7 @@ namespace SydeFen
                             }
                         }
 
-                        foreach (var svc in sysInfo)
+                        foreach (var svc in currentServices)
                         {
                             if (!this.installedServices.Any(s => s.Name == svc.Name))
                             {
@@ -716,25 +716,25 @@ namespace SydeFen
         /// </summary>
         private List<string> ScanAppRegistryLeftovers(InstalledAppModel installedAppModel)
         {
-            List<string> apps = new List<string>();
+            List<string> keyPaths = new List<string>();
             try
             {
-                apps.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64, installedAppModel.Name));
-                apps.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32, installedAppModel.Name));
+                keyPaths.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64, installedAppModel.Name));
+                keyPaths.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32, installedAppModel.Name));
                 // CurrentUser here is the hive of the account the service process runs under, not
                 // the interactive user's hive.
-                apps.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64, installedAppModel.Name));
-                apps.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32, installedAppModel.Name));
+                keyPaths.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64, installedAppModel.Name));
+                keyPaths.AddRange(ScanRegKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32, installedAppModel.Name));
 
-                using (var installedAppKey = RegistryKey.OpenBaseKey(installedAppModel.RegistryHive, installedAppModel.RegistryView))
+                using (var baseKey = RegistryKey.OpenBaseKey(installedAppModel.RegistryHive, installedAppModel.RegistryView))
                 {
-                    using (var registry = installedAppKey.OpenSubKey(installedAppModel.RegistryKey))
+                    using (var installedAppKey = baseKey.OpenSubKey(installedAppModel.RegistryKey))
                     {
-                        if (registry != null)
+                        if (installedAppKey != null)
                         {
                             // Adds the full key name, including the hive prefix, in the same form
                             // ScanRegKey returns.
-                            apps.Add(registry.Name);
+                            keyPaths.Add(installedAppKey.Name);
                         }
                     }
                 }
@@ -743,7 +743,7 @@ namespace SydeFen
             {
             }
 
-            return apps;
+            return keyPaths;
         }
 
         /// <summary>
@@ -753,19 +753,19 @@ namespace SydeFen
         /// </summary>
         public static List<string> ScanRegKey(RegistryHive hive, RegistryView registryView, string appName)
         {
-            var returnFolders = new List<string>();
+            var keyPaths = new List<string>();
 
             string softwarePath = @"SOFTWARE";
 
-            using (var view32 = RegistryKey.OpenBaseKey(hive, registryView))
+            using (var baseKey = RegistryKey.OpenBaseKey(hive, registryView))
             {
-                using (var key = view32.OpenSubKey(softwarePath))
+                using (var key = baseKey.OpenSubKey(softwarePath))
                 {
                     foreach (var subkey in key.GetSubKeyNames().Where(k => k.ToLower() == appName.ToLower()).Select(k => k).ToList())
                     {
-                        returnFolders.Add(key.Name + "\\" + subkey);
+                        keyPaths.Add(key.Name + "\\" + subkey);
                     }
-                    return returnFolders;
+                    return keyPaths;
                 }
             }
         }
