@@ -184,7 +184,7 @@ namespace SydeFen
                         // installedApps and are picked up again on later passes.
                         if (uninstalledApps.Count > 0)
                         {
-                            Logger.Debug("[Uninstall Monitor] > Applications Uninstalled > " + string.Join<InstalledAppModel>(",", uninstalledApps));
+                            Logger.Debug("[Uninstall Monitor] > Applications Uninstalled > " + string.Join(",", uninstalledApps));
 
                             var fennoLinInstalledDir = RegistryUtils.GetFennoLinInstallPath();
                             // Without an install path nothing is removed from installedApps, so
@@ -333,14 +333,14 @@ namespace SydeFen
                                         // "--appuninstalled". The executable path is repeated at
                                         // the front of the command line, in the place a program
                                         // name normally takes.
-                                        var psi = ProcessExtensions.StartProcessAsCurrentUser(Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName), Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName) + " --appuninstalled", null, true);
+                                        ProcessExtensions.StartProcessAsCurrentUser(Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName), Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName) + " --appuninstalled", null, true);
                                         Logger.Debug("[Uninstall Monitor] > Popup Opened");
                                     }
                                 }
 
                                 // Drops the handled app from the baseline, so it is not processed
                                 // again on the next pass.
-                                installedApps.Remove(uninstalledApps.FirstOrDefault<InstalledAppModel>());
+                                installedApps.Remove(uninstalledApps.FirstOrDefault());
                                 Logger.Debug("[Uninstall Monitor] > Application Removed from Installed > " + uninstalledApps.FirstOrDefault().Name);
                             }
                             else
@@ -532,8 +532,7 @@ namespace SydeFen
                 using (var searcher = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
                 using (var results = searcher.Get())
                 {
-                    var ret = (string)results.Cast<System.Management.ManagementBaseObject>().First()["UserName"];
-                    return ret;
+                    return (string)results.Cast<System.Management.ManagementBaseObject>().First()["UserName"];
                 }
             }
             catch (Exception)
@@ -659,7 +658,7 @@ namespace SydeFen
                                     // Unlike the leftovers file, the service list is passed on the
                                     // command line as Base64 of UTF-8 JSON, after
                                     // "--serviceinstalled --services".
-                                    var psi = ProcessExtensions.StartProcessAsCurrentUser(Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName), Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName) + " --serviceinstalled --services " + Convert.ToBase64String(jsonObjectBytes), null, true);
+                                    ProcessExtensions.StartProcessAsCurrentUser(Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName), Path.Combine(fennoLinInstalledDir, Constants.FennoLinUpdaterAppFileName) + " --serviceinstalled --services " + Convert.ToBase64String(jsonObjectBytes), null, true);
                                     return true;
                                 }
                             }
@@ -761,7 +760,7 @@ namespace SydeFen
             {
                 using (var key = baseKey.OpenSubKey(softwarePath))
                 {
-                    foreach (var subkey in key.GetSubKeyNames().Where(k => k.ToLower() == appName.ToLower()).Select(k => k).ToList())
+                    foreach (var subkey in key.GetSubKeyNames().Where(k => k.ToLower() == appName.ToLower()).ToList())
                     {
                         keyPaths.Add(key.Name + "\\" + subkey);
                     }
